@@ -674,7 +674,7 @@ namespace MiriVel
             string filenameOnly = System.IO.Path.GetFileName(shortcutFilename);
 
             Shell shell = new Shell();
-            Folder folder = shell.NameSpace(pathOnly);
+            Shell32.Folder folder = shell.NameSpace(pathOnly);
             FolderItem folderItem = folder.ParseName(filenameOnly);
             if (folderItem != null)
             {

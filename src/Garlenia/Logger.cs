@@ -58,20 +58,22 @@ namespace Garlenia
                 Stream RequestStream = await WebReq.GetRequestStreamAsync();
                 RequestStream.Write(bytes, 0, bytes.Length);
                 RequestStream.Close();
-                WebResponse WebResp = await WebReq.GetResponseAsync();
-                RequestStream = WebResp.GetResponseStream();
-                StreamReader streamReader = new StreamReader(RequestStream);
-                string readToEnd = streamReader.ReadToEnd().Replace("\\r", "\r").Replace("\\u000d", "\r").Replace("\\u000a", "\n").Replace("\\n", "\n").Replace("\\\"", "\"").TrimStart(new char[]
+                using (WebResponse WebResp = await WebReq.GetResponseAsync())
                 {
-                    '"'
-                }).TrimEnd(new char[]
-                {
-                    '"'
-                });
-                streamReader.Close();
-                RequestStream.Close();
-                WebResp.Close();
-                str = readToEnd;
+                    RequestStream = WebResp.GetResponseStream();
+                    StreamReader streamReader = new StreamReader(RequestStream);
+                    string readToEnd = streamReader.ReadToEnd().Replace("\\r", "\r").Replace("\\u000d", "\r").Replace("\\u000a", "\n").Replace("\\n", "\n").Replace("\\\"", "\"").TrimStart(new char[]
+                    {
+                        '"'
+                    }).TrimEnd(new char[]
+                    {
+                        '"'
+                    });
+                    streamReader.Close();
+                    RequestStream.Close();
+                    WebResp.Close();
+                    str = readToEnd;
+                }
                 return str;
             }
             catch

@@ -78,7 +78,7 @@ namespace MiriVel
 
                         if (!check)
                         {
-                            if ((fileInfo.LastWriteTimeUtc - obj.Modified).Seconds != 0)
+                            if ((int)(fileInfo.LastWriteTimeUtc - obj.Modified).TotalSeconds != 0)
                             {
                                 check = true;
                             }

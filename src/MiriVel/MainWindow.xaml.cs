@@ -301,7 +301,7 @@ namespace MiriVel
                             continue;
                         }
 
-                        if ((locFile.LastWriteTimeUtc - file.Modified).Seconds != 0)
+                        if ((int)(locFile.LastWriteTimeUtc - file.Modified).TotalSeconds != 0)
                         {
                             filesToDownload.Add(file);
                             continue;
@@ -422,12 +422,16 @@ namespace MiriVel
                     }
                     double size2 = Math.Round(item2.Size / 1000000f, 2);
                     Logs.Text += $"{item2.Name} İndiriliyor >> {size2}mb ";
-                    await client.DownloadFile(localPath2 + "/" + item2.Name, item2.FullName, FtpLocalExists.Overwrite, progress: new Progress<FtpProgress>(progress =>
+                    if (await client.DownloadFile(localPath2 + "/" + item2.Name, item2.FullName, FtpLocalExists.Overwrite, progress: new Progress<FtpProgress>(progress =>
+                        {
+                            progBar2.Value = progress.Progress;
+                        })) != FtpStatus.Success)
                     {
-                        progBar2.Value = progress.Progress;
-                    }));
+                        MessageBox.Show("Dosya İndirme Hatası, Lütfen Tekrar Deneyin!");
+                        throw new Exception("Dosya İndirme Hatası, Lütfen Tekrar Deneyin!");
+                    }
                     File.SetLastWriteTimeUtc(path + item2.FullName.Replace("/" + remotePath, ""),
-                        item2.Modified.ToUniversalTime());
+                        item2.Modified);
                     AddLog($" - İndirildi");
                     progBar.Value++;
                     texto.Text = progBar.Value + "/" + progBar.Maximum;
@@ -527,7 +531,7 @@ namespace MiriVel
                 }
                 if (!check)
                 {
-                    if ((locFile.LastWriteTimeUtc - x.Modified).Seconds != 0)
+                    if ((int)(locFile.LastWriteTimeUtc - x.Modified).TotalSeconds != 0)
                     {
                         check = true;
                     }
@@ -606,7 +610,7 @@ namespace MiriVel
             catch (Exception ex)
             {
                 MessageBox.Show(ex.Message + Environment.NewLine + ex.StackTrace);
-                return null;
+                throw;
             }
         }
 

@@ -54,7 +54,7 @@ namespace MiriVel
                 {
                     using (AsyncFtpClient FtpClient = new AsyncFtpClient(Config.Host, 0))
                     {
-                        FtpClient.Credentials = Config.Credits;
+                        FtpClient.Credentials = Config.Credentials;
                         FtpClient.Config.RetryAttempts = 3;
 
                         await FtpClient.AutoConnect();

@@ -16,7 +16,7 @@ namespace MiriVel
         public static string LocalPath => GetProFiles + @"\E-Muhasebe";
         public static string GetProFiles => (Directory.Exists(@"C:\Program Files (x86)") ? @"C:\Program Files (x86)" : @"C:\Program Files") + @"\Garlenia";      
         public static string Host = "ftp://ftp.updates.example";
-        public static NetworkCredential Credits = new NetworkCredential("<FTP_USERNAME>", "<FTP_PASSWORD>");
+        public static NetworkCredential Credentials = new NetworkCredential("<FTP_USERNAME>", "<FTP_PASSWORD>");
     }
 
     public class EmbeddedAssembly

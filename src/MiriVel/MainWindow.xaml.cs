@@ -192,7 +192,7 @@ namespace MiriVel
                 }
 
 
-                WorkBitch();
+                RunUpdate();
             }
             catch (Exception ex)
             {
@@ -200,7 +200,7 @@ namespace MiriVel
                 throw;
             }
         }
-        public async void WorkBitch()
+        public async void RunUpdate()
         {
 
             AddLog("Program Başlatılıyor...");
@@ -319,7 +319,7 @@ namespace MiriVel
                     progBar.Maximum = filesToDownload.Count;
                     progBar.Value = 0;
                     texto.Text = progBar.Value + "/" + progBar.Maximum;
-                    client.Credentials = Config.Credits;
+                    client.Credentials = Config.Credentials;
                     await client.AutoConnect();
                     foreach (var item in filesToDownload)
                     {
@@ -509,7 +509,7 @@ namespace MiriVel
             try
             {
                 client.Config.RetryAttempts = 3;
-                client.Credentials = Config.Credits;
+                client.Credentials = Config.Credentials;
                 await client.AutoConnect();
                 AddLog("Bağlantı Kuruldu");
 
@@ -555,7 +555,7 @@ namespace MiriVel
                 using (var client = new AsyncFtpClient(Config.Host))
                 {
                     client.Config.RetryAttempts = 3;
-                    client.Credentials = Config.Credits;
+                    client.Credentials = Config.Credentials;
                     await client.AutoConnect();
                     AddLog("Dosya Listesi Alınıyor...");
 

@@ -61,9 +61,9 @@ namespace MiriVel
 
                         bool check = false;
 
-                        var obj = await FtpClient.GetObjectInfo("/" + Config.RemoteFolder + "/" + Config.AppExe);
+                        var remoteFile = await FtpClient.GetObjectInfo("/" + Config.RemoteFolder + "/" + Config.AppExe);
 
-                        string localFile = Config.LocalPath + obj.FullName.Replace("/" + Config.RemoteFolder, "");
+                        string localFile = Config.LocalPath + remoteFile.FullName.Replace("/" + Config.RemoteFolder, "");
                         if (!File.Exists(localFile))
                         {
                             check = true;
@@ -71,14 +71,14 @@ namespace MiriVel
 
                         FileInfo fileInfo = new FileInfo(localFile);
 
-                        if (!check && fileInfo.Length != obj.Size)
+                        if (!check && fileInfo.Length != remoteFile.Size)
                         {
                             check = true;
                         }
 
                         if (!check)
                         {
-                            if ((int)(fileInfo.LastWriteTimeUtc - obj.Modified).TotalSeconds != 0)
+                            if ((int)(fileInfo.LastWriteTimeUtc - remoteFile.Modified).TotalSeconds != 0)
                             {
                                 check = true;
                             }

@@ -39,17 +39,17 @@ namespace MiriVel
             {
                 try
                 {
-                    bool isWebViewInstalled;
+                    bool isWebViewMissing;
                     using (var key = Registry.LocalMachine.OpenSubKey("Software" + (Environment.Is64BitOperatingSystem ? @"\Wow6432Node" : "") + @"\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}"))
                     {
-                        isWebViewInstalled = key == null;
-                        if (isWebViewInstalled)
+                        isWebViewMissing = key == null;
+                        if (isWebViewMissing)
                             using (var key2 = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\EdgeUpdate\Clients\{F3017226-FE2A-4295-8BDF-00C3A9A7E4C5}"))
                             {
-                                isWebViewInstalled = key2 == null;
+                                isWebViewMissing = key2 == null;
                             }
 
-                        if (isWebViewInstalled)
+                        if (isWebViewMissing)
                         {
                             using (var client = new WebClient())
                             {
@@ -101,12 +101,12 @@ namespace MiriVel
         {
             try
             {
-                bool isOk = !Directory.Exists(Config.GetProFiles);
+                bool isProFilesMissing = !Directory.Exists(Config.GetProFiles);
                 var securityInfoUser = WindowsIdentity.GetCurrent();
                 if (!Directory.Exists(Config.LocalPath))
                     isFirstRun = true;
                 string cmdCodes = "";
-                if (isOk)
+                if (isProFilesMissing)
                 {
                     cmdCodes += "@echo off" + Environment.NewLine;
                     cmdCodes += "chcp 65001" + Environment.NewLine;
@@ -168,19 +168,19 @@ namespace MiriVel
                 if (!string.IsNullOrWhiteSpace(cmdCodes))
                 {
                     cmdCodes += "exit";
-                    var bath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GarleNia", "perm.bat");
+                    var batchPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GarleNia", "perm.bat");
                     if (!Directory.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GarleNia")))
                     {
                         Directory.CreateDirectory(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "GarleNia"));
                     }
-                    File.WriteAllText(bath, cmdCodes);
+                    File.WriteAllText(batchPath, cmdCodes);
                     ProcessStartInfo info = new ProcessStartInfo
                     {
                         WindowStyle = ProcessWindowStyle.Hidden,
                         CreateNoWindow = true,
                         FileName = "cmd.exe",
                         Verb = "runas",
-                        Arguments = $"/C \"{bath}\""
+                        Arguments = $"/C \"{batchPath}\""
                     };
                     var p = new Process()
                     {
@@ -269,7 +269,7 @@ namespace MiriVel
                 {
                     Directory.CreateDirectory(path);
                 }
-                texto.Text = "Dosyalar Taranıyor!";
+                progText.Text = "Dosyalar Taranıyor!";
                 AddLog("Ana Klasör Bulundu");
                 var mainappFile = await CheckMainFile(path, remotePath, mainExe);
                 if (!mainappFile)
@@ -318,7 +318,7 @@ namespace MiriVel
                     AddLog($"{filesToDownload.Count} Adet Dosya İndirilecek");
                     progBar.Maximum = filesToDownload.Count;
                     progBar.Value = 0;
-                    texto.Text = progBar.Value + "/" + progBar.Maximum;
+                    progText.Text = progBar.Value + "/" + progBar.Maximum;
                     client.Credentials = Config.Credentials;
                     await client.AutoConnect();
                     foreach (var item in filesToDownload)
@@ -388,41 +388,41 @@ namespace MiriVel
 
                             AddLog($" - İndirildi");
                             progBar.Value++;
-                            texto.Text = progBar.Value + "/" + progBar.Maximum;
+                            progText.Text = progBar.Value + "/" + progBar.Maximum;
                         }
 
                     }
 
-                    FtpListItem item2 = filesToDownload.First(x => x.Name == mainExe);
+                    FtpListItem mainItem = filesToDownload.First(x => x.Name == mainExe);
 
 
-                    var directories2 = item2.FullName.Split(new[] { "/" },
+                    var mainDirectories = mainItem.FullName.Split(new[] { "/" },
                         StringSplitOptions.RemoveEmptyEntries);
-                    var localPath2 = path;
-                    if (directories2.Length > 2)
+                    var mainLocalPath = path;
+                    if (mainDirectories.Length > 2)
                     {
-                        for (int i = 0; i < directories2.Length; i++)
+                        for (int i = 0; i < mainDirectories.Length; i++)
                         {
                             if (i == 0)
                             {
                                 continue;
                             }
-                            if (i == directories2.Length - 1)
+                            if (i == mainDirectories.Length - 1)
                             {
                                 continue;
                             }
-                            localPath2 += "/" + directories2[i];
-                            if (!Directory.Exists(localPath2))
+                            mainLocalPath += "/" + mainDirectories[i];
+                            if (!Directory.Exists(mainLocalPath))
                             {
-                                Directory.CreateDirectory(localPath2);
+                                Directory.CreateDirectory(mainLocalPath);
                             }
 
                         }
 
                     }
-                    double size2 = Math.Round(item2.Size / 1000000f, 2);
-                    Logs.Text += $"{item2.Name} İndiriliyor >> {size2}mb ";
-                    if (await client.DownloadFile(localPath2 + "/" + item2.Name, item2.FullName, FtpLocalExists.Overwrite, progress: new Progress<FtpProgress>(progress =>
+                    double mainSize = Math.Round(mainItem.Size / 1000000f, 2);
+                    Logs.Text += $"{mainItem.Name} İndiriliyor >> {mainSize}mb ";
+                    if (await client.DownloadFile(mainLocalPath + "/" + mainItem.Name, mainItem.FullName, FtpLocalExists.Overwrite, progress: new Progress<FtpProgress>(progress =>
                         {
                             progBar2.Value = progress.Progress;
                         })) != FtpStatus.Success)
@@ -430,24 +430,24 @@ namespace MiriVel
                         MessageBox.Show("Dosya İndirme Hatası, Lütfen Tekrar Deneyin!");
                         throw new Exception("Dosya İndirme Hatası, Lütfen Tekrar Deneyin!");
                     }
-                    File.SetLastWriteTimeUtc(path + item2.FullName.Replace("/" + remotePath, ""),
-                        item2.Modified);
+                    File.SetLastWriteTimeUtc(path + mainItem.FullName.Replace("/" + remotePath, ""),
+                        mainItem.Modified);
                     AddLog($" - İndirildi");
                     progBar.Value++;
-                    texto.Text = progBar.Value + "/" + progBar.Maximum;
+                    progText.Text = progBar.Value + "/" + progBar.Maximum;
 
                     if (File.Exists(Path.Combine(Config.LocalPath, Config.OldAppExe)))
                     {
-                        string file1 = Path.Combine(Config.LocalPath, Config.AppExe);
-                        string file2 = Path.Combine(Config.LocalPath, Config.OldAppExe);
+                        string newAppPath = Path.Combine(Config.LocalPath, Config.AppExe);
+                        string oldAppPath = Path.Combine(Config.LocalPath, Config.OldAppExe);
                         try
                         {
                             foreach (var link in GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.StartMenu), "*.lnk"))
                             {
-                                if (GetShortcutTargetFile(link) != file2) continue;
+                                if (GetShortcutTargetFile(link) != oldAppPath) continue;
                                 var wshShell = new WshShell();
                                 var shortcut = (IWshShortcut)wshShell.CreateShortcut(link);
-                                shortcut.TargetPath = file1;
+                                shortcut.TargetPath = newAppPath;
                                 shortcut.Save();
                                 AddLog($"{link} Kısa yolu güncellendi!");
 
@@ -455,28 +455,28 @@ namespace MiriVel
 
                             foreach (var link in GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.Programs), "*.lnk"))
                             {
-                                if (GetShortcutTargetFile(link) != file2) continue;
+                                if (GetShortcutTargetFile(link) != oldAppPath) continue;
                                 var wshShell = new WshShell();
                                 var shortcut = (IWshShortcut)wshShell.CreateShortcut(link);
-                                shortcut.TargetPath = file1;
+                                shortcut.TargetPath = newAppPath;
                                 shortcut.Save();
                                 AddLog($"{link} Kısa yolu güncellendi!");
 
                             }
 
-                            bool createIfneeded = false;
+                            bool desktopLinkUpdated = false;
                             foreach (var link in GetFiles(Environment.GetFolderPath(Environment.SpecialFolder.DesktopDirectory), "*.lnk"))
                             {
-                                if (GetShortcutTargetFile(link) != file2) continue;
+                                if (GetShortcutTargetFile(link) != oldAppPath) continue;
                                 var wshShell = new WshShell();
                                 var shortcut = (IWshShortcut)wshShell.CreateShortcut(link);
-                                shortcut.TargetPath = file1;
+                                shortcut.TargetPath = newAppPath;
                                 shortcut.Save();
-                                createIfneeded = true;
+                                desktopLinkUpdated = true;
                                 AddLog($"{link} Kısa yolu güncellendi!");
 
                             }
-                            if (!createIfneeded)
+                            if (!desktopLinkUpdated)
                                 CreateShortcut();
                         }
                         catch (Exception)
@@ -514,8 +514,8 @@ namespace MiriVel
                 AddLog("Bağlantı Kuruldu");
 
                 bool check = false;
-                var x = await client.GetObjectInfo("/" + Config.RemoteFolder + "/" + Config.AppExe);
-                var localPath = Config.LocalPath + x.FullName.Replace("/" + Config.RemoteFolder, "");
+                var remoteFile = await client.GetObjectInfo("/" + Config.RemoteFolder + "/" + Config.AppExe);
+                var localPath = Config.LocalPath + remoteFile.FullName.Replace("/" + Config.RemoteFolder, "");
                 if (!File.Exists(localPath))
                 {
                     check = true;
@@ -524,14 +524,14 @@ namespace MiriVel
                 var locFile = new FileInfo(localPath);
                 if (!check)
                 {
-                    if (locFile.Length != x.Size)
+                    if (locFile.Length != remoteFile.Size)
                     {
                         check = true;
                     }
                 }
                 if (!check)
                 {
-                    if ((int)(locFile.LastWriteTimeUtc - x.Modified).TotalSeconds != 0)
+                    if ((int)(locFile.LastWriteTimeUtc - remoteFile.Modified).TotalSeconds != 0)
                     {
                         check = true;
                     }

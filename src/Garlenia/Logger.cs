@@ -48,13 +48,12 @@ namespace Garlenia
             try
             {
                 string URL = "http://logservice.example/LogService.svc/AddLog";                      
-                string str;
                 byte[] bytes = Encoding.UTF8.GetBytes(PostData);
                 WebRequest WebReq = WebRequest.Create(URL);
                 WebReq.Timeout = 300000;
                 WebReq.Method = "POST";
                 WebReq.ContentType = "application/json";
-                WebReq.ContentLength = (long)bytes.Length;
+                WebReq.ContentLength = bytes.Length;
                 Stream RequestStream = await WebReq.GetRequestStreamAsync();
                 RequestStream.Write(bytes, 0, bytes.Length);
                 RequestStream.Close();
@@ -72,9 +71,8 @@ namespace Garlenia
                     streamReader.Close();
                     RequestStream.Close();
                     WebResp.Close();
-                    str = readToEnd;
+                    return readToEnd;
                 }
-                return str;
             }
             catch
             {

@@ -58,7 +58,7 @@ namespace MiriVel
                 {
                     byte[] bb = File.ReadAllBytes(filePath);
                     string fileHash2 = BitConverter.ToString(sha1.ComputeHash(bb)).Replace("-", string.Empty);                    
-                    fileOk = fileHash == fileHash2 ? true : false;                    
+                    fileOk = fileHash == fileHash2;                    
                 }
                 else { fileOk = false; }
             }

@@ -601,8 +601,7 @@ namespace MiriVel
 
                     }
 
-                    int fileCount = files.Count;
-                    AddLog($"{fileCount} Dosya Bulundu");
+                    AddLog($"{files.Count} Dosya Bulundu");
                     await client.Disconnect();
                     return files;
                 }
